@@ -68,7 +68,9 @@ namespace Obrozo.ProxyService.Tests
             {
                 byte[] zip = Encoding.UTF8.GetBytes("engine archive");
                 string good = WriteBundle(root, zip, null);
-                Broker.VerifyDownloadedBundle(good);
+                // A matching archive is not enough: the engine it launches must be the one whose
+                // hashes are built into the service.
+                Assert.Equal("ENGINE_INTEGRITY_FAILED", Refusal(() => Broker.VerifyDownloadedBundle(good)));
 
                 File.WriteAllText(Path.Combine(good, "rolanet.zip"), "changed");
                 Assert.Equal("ENGINE_INTEGRITY_FAILED", Refusal(() => Broker.VerifyDownloadedBundle(good)));
