@@ -8,12 +8,9 @@ using System.Net;
 using System.Security.Principal;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.ServiceProcess;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Obrozo.ProxyService;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
@@ -56,11 +53,11 @@ namespace Obrozo.ProxyService {
    catch(ArgumentException){break;}
    if(r==null)break;
    object id=r.ContainsKey("id")?r["id"]:null;object response;
-   try{if(r==null)throw new InvalidOperationException("INVALID_REQUEST");response=new{id=id,success=true,data=Dispatch(r)};}
+   try{response=new{id=id,success=true,data=Dispatch(r)};}
    catch(Exception ex){response=FailureReply(id,ex);}   var b=Encoding.UTF8.GetBytes(json.Serialize(response)+"\n");pipe.Write(b,0,b.Length);pipe.Flush();
   }}
   catch(IOException){} catch(UnauthorizedAccessException){} catch(ObjectDisposedException){} catch(ArgumentException){} catch(Win32Exception){} finally{try{RevokeLease();}catch(Exception){}try{try{StopEngine();}catch(Exception){}}finally{if(pipe!=null){pipe.Dispose();pipe=null;}if(owner!=null){owner.Dispose();owner=null;}}}if(sessionOwner!=0)break;}}
- private void Authenticate(){uint pid;if(!Native.GetNamedPipeClientProcessId(pipe.SafePipeHandle,out pid))throw new UnauthorizedAccessException();Process p=Process.GetProcessById((int)pid);string expected;long start;try{var h=p.Handle;expected=BrokerBuild.Development?"ObrozoApp.exe":Path.GetFullPath(Path.Combine(resources,"../../../ObrozoApp.exe"));if(sessionOwner!=0&&(long)pid!=sessionOwner||p.SessionId==0||!string.Equals(BrokerBuild.Development?Path.GetFileName(p.MainModule.FileName):p.MainModule.FileName,expected,StringComparison.OrdinalIgnoreCase))throw new UnauthorizedAccessException();string sid=null;pipe.RunAsClient(new PipeStreamImpersonationWorker(()=>{using(var current=System.Security.Principal.WindowsIdentity.GetCurrent()){sid=current.User.Value;ownerAppData=Native.UserFolder(current.Token,new Guid("3EB685DB-65F9-4CF6-A03A-E3EF65729F3D"));ownerLocalAppData=Native.UserFolder(current.Token,new Guid("F1B32785-6FBA-4FCF-9D55-7B8E7F157091"));ownerProfile=Native.UserFolder(current.Token,new Guid("5E6C858F-0E22-4760-9AFE-EA3317B67173"));}}));if(sid==null)throw new UnauthorizedAccessException();ownerSid=sid;var startTime=p.StartTime;start=startTime.ToUniversalTime().Ticks;if(owner!=null&&(owner.Id!=p.Id||ownerStart!=start))throw new UnauthorizedAccessException();ownerStart=start;if(owner==null){owner=p;p=null;}
+ private void Authenticate(){uint pid;if(!Native.GetNamedPipeClientProcessId(pipe.SafePipeHandle,out pid))throw new UnauthorizedAccessException();Process p=Process.GetProcessById((int)pid);string expected;long start;try{var h=p.Handle;expected=BrokerBuild.Development?"ObrozoApp.exe":Path.GetFullPath(Path.Combine(resources,"../../../ObrozoApp.exe"));if(sessionOwner!=0&&pid!=sessionOwner||p.SessionId==0||!string.Equals(BrokerBuild.Development?Path.GetFileName(p.MainModule.FileName):p.MainModule.FileName,expected,StringComparison.OrdinalIgnoreCase))throw new UnauthorizedAccessException();string sid=null;pipe.RunAsClient(new PipeStreamImpersonationWorker(()=>{using(var current=WindowsIdentity.GetCurrent()){sid=current.User.Value;ownerAppData=Native.UserFolder(current.Token,new Guid("3EB685DB-65F9-4CF6-A03A-E3EF65729F3D"));ownerLocalAppData=Native.UserFolder(current.Token,new Guid("F1B32785-6FBA-4FCF-9D55-7B8E7F157091"));ownerProfile=Native.UserFolder(current.Token,new Guid("5E6C858F-0E22-4760-9AFE-EA3317B67173"));}}));if(sid==null)throw new UnauthorizedAccessException();ownerSid=sid;start=p.StartTime.ToUniversalTime().Ticks;if(owner!=null&&(owner.Id!=p.Id||ownerStart!=start))throw new UnauthorizedAccessException();ownerStart=start;if(owner==null){owner=p;p=null;}
  } finally { if(p!=null)p.Dispose(); }}
   private object Dispatch(Dictionary<string,object> request){var action=Text(request,"action");
    if(action=="hello"||action=="status"){bool running;lock(engineLock){running=engine!=null&&engine.Process!=null&&!engine.Process.HasExited;if(!running)StopEngine();return new{version=1,engineRunning=running,apiReady=running&&port!=0,signature=action=="hello"?SignNonce(Text(request,"nonce")):null};}}

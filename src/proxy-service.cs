@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Security.Cryptography;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text.RegularExpressions;
@@ -35,7 +34,7 @@ namespace Obrozo.ProxyService
                     // recovery actions restart the service.
                     ExitCode = 1;
                     try { if (broker != null) broker.Dispose(); } catch {}
-                    System.Environment.Exit(1);
+                    Environment.Exit(1);
                 }
             });
             // As a background thread, the worker never keeps the process alive after the service
